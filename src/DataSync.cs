@@ -17,13 +17,9 @@ namespace CastleFight.Installer
         public static DataManifest ReadManifest(string release, string text)
         {
             DataManifest manifest = new DataManifest { Release = release };
-            foreach (string line in text.Split('\n'))
+            foreach (string line in text.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                if (line.Trim().Length == 0)
-                {
-                    continue;
-                }
-                string[] parts = line.Trim().Split(new char[] { ' ' }, 3);
+                string[] parts = line.Split(new char[] { ' ' }, 3);
                 manifest.Files.Add(new DataFile { Sha256 = parts[0], Size = long.Parse(parts[1]), Path = parts[2] });
             }
             return manifest;
@@ -87,6 +83,10 @@ namespace CastleFight.Installer
             long lastReport = -1L;
             foreach (DataFile file in manifest.Files)
             {
+                if (cancelled())
+                {
+                    return;
+                }
                 string target = Path.Combine(folder, file.Path);
                 if (!IsWhole(target, file))
                 {

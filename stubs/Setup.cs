@@ -1,5 +1,6 @@
 // Stand-in for the game's setup and for the game itself, which come from the game's own build.
-// "--silent --installto <dir>" installs into <dir>; started without arguments it is the game.
+// "--silent --installto <dir>" installs into <dir> (an error ends it with a non-zero code);
+// started without arguments it is the game.
 using System;
 using System.IO;
 using System.Reflection;
@@ -14,25 +15,12 @@ static class Setup
             File.AppendAllText(Path.Combine(Path.GetDirectoryName(self), "game.log"), "started" + Environment.NewLine);
             return 0;
         }
-        int at = Array.IndexOf(args, "--installto");
-        if (Array.IndexOf(args, "--silent") < 0 || at < 0 || at + 1 >= args.Length)
-        {
-            return 2;
-        }
-        try
-        {
-            string dir = args[at + 1];
-            string build = Path.Combine(dir, "current", "CastleFight");
-            Directory.CreateDirectory(build);
-            File.WriteAllText(Path.Combine(build, "BuildVersion.txt"), "0.6.21+7" + Environment.NewLine);
-            File.Copy(self, Path.Combine(dir, "CastleFight.exe"), true);
-            File.Copy(self, Path.Combine(dir, "Update.exe"), true);
-            return 0;
-        }
-        catch (Exception ex)
-        {
-            Console.Error.WriteLine(ex.Message);
-            return 1;
-        }
+        string dir = args[Array.IndexOf(args, "--installto") + 1];
+        string build = Path.Combine(dir, "current", "CastleFight");
+        Directory.CreateDirectory(build);
+        File.WriteAllText(Path.Combine(build, "BuildVersion.txt"), "0.6.21+7" + Environment.NewLine);
+        File.Copy(self, Path.Combine(dir, "CastleFight.exe"), true);
+        File.Copy(self, Path.Combine(dir, "Update.exe"), true);
+        return 0;
     }
 }
