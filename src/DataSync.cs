@@ -88,38 +88,36 @@ namespace CastleFight.Installer
                     return;
                 }
                 string target = Path.Combine(folder, file.Path);
-                if (!IsWhole(target, file))
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    WebRequest request = WebRequest.Create(feed + "/data/" + manifest.Release + "/" + file.Path);
-                    using (WebResponse response = request.GetResponse())
-                    using (Stream source = response.GetResponseStream())
-                    using (FileStream output = File.Create(target))
-                    {
-                        int read;
-                        while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
-                        {
-                            if (cancelled())
-                            {
-                                return;
-                            }
-                            output.Write(buffer, 0, read);
-                            done += read;
-                            if (clock.ElapsedMilliseconds - lastReport >= 250L)
-                            {
-                                lastReport = clock.ElapsedMilliseconds;
-                                report(string.Format("скачиваем данные: {0:0} из {1:0} МБ", done / 1e6, total / 1e6), (float)done / total);
-                            }
-                        }
-                    }
-                    if (!IsWhole(target, file))
-                    {
-                        throw new IOException("файл данных " + file.Path + " пришёл с ошибкой");
-                    }
-                }
-                else
+                if (IsWhole(target, file))
                 {
                     done += file.Size;
+                    continue;
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                WebRequest request = WebRequest.Create(feed + "/data/" + manifest.Release + "/" + file.Path);
+                using (WebResponse response = request.GetResponse())
+                using (Stream source = response.GetResponseStream())
+                using (FileStream output = File.Create(target))
+                {
+                    int read;
+                    while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        if (cancelled())
+                        {
+                            return;
+                        }
+                        output.Write(buffer, 0, read);
+                        done += read;
+                        if (clock.ElapsedMilliseconds - lastReport >= 250L)
+                        {
+                            lastReport = clock.ElapsedMilliseconds;
+                            report(string.Format("скачиваем данные: {0:0} из {1:0} МБ", done / 1e6, total / 1e6), (float)done / total);
+                        }
+                    }
+                }
+                if (!IsWhole(target, file))
+                {
+                    throw new IOException("файл данных " + file.Path + " пришёл с ошибкой");
                 }
             }
         }
