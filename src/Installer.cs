@@ -20,7 +20,7 @@ namespace CastleFight.Installer
 
         public InstallerForm()
         {
-            version = MakeLabel("v0.6.20", titleFace, Gold);
+            version = MakeLabel("v" + FeedUrl.Version, titleFace, Gold);
             version.TextAlign = ContentAlignment.MiddleCenter;
             version.SetBounds(0, 210, 760, 22);
 
